@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using ZXing;
 using ZXing.Common;
+using FormatException = System.FormatException;
 
 namespace VeltaNex.TwoFactor
 {
