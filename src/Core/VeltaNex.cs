@@ -357,9 +357,12 @@ namespace VeltaNex.Core
             finally { _checkingForUpdate = false; if (!_exiting) _updateItem.Enabled = true; }
         }
 
-        private static void OpenUrl(string url)
+        /// <summary>
+        /// Mono 6 no longer hands links to the desktop's opener itself, so there it is called by name.
+        /// </summary>
+        internal static void OpenUrl(string url)
         {
-            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            try { Process.Start(Type.GetType("Mono.Runtime") == null ? new ProcessStartInfo(url) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false }); }
             catch (Exception ex) { MessageBox.Show("Could not open the website.\r\n\r\n" + ex.Message, "teltaVik VPN Helper", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
         private async Task ExitAsync()

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using VeltaNex.Core;
@@ -37,7 +36,7 @@ namespace VeltaNex.Forms
             Controls.Add(contact);
 
             LinkLabel mail = new LinkLabel { Text = ContactAddress, AutoSize = true, Location = new Point(26, 116), LinkColor = UiTheme.Primary, BackColor = Color.Transparent };
-            mail.LinkClicked += (s, e) => OpenUrl("mailto:" + ContactAddress);
+            mail.LinkClicked += (s, e) => TrayApplicationContext.OpenUrl("mailto:" + ContactAddress);
             Controls.Add(mail);
 
             Button close = UiTheme.CreateButton("Close");
@@ -47,12 +46,6 @@ namespace VeltaNex.Forms
             Controls.Add(close);
             AcceptButton = close;
             CancelButton = close;
-        }
-
-        private void OpenUrl(string url)
-        {
-            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-            catch (Exception ex) { MessageBox.Show(this, "Could not open the mail program.\r\n\r\n" + ex.Message, "teltaVik VPN Helper", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
     }
 }
