@@ -155,8 +155,11 @@ namespace VeltaNex.Tests
                     }
                     else if (form.Modal && _seen.Add(form) && handler != null)
                     {
-                        // Posted, so that a message box the handler opens finds this timer free.
-                        form.BeginInvoke(handler, form);
+                        // Run from a timer of its own, so that a dialog the handler opens finds
+                        // this one free.
+                        System.Windows.Forms.Timer once = new System.Windows.Forms.Timer { Interval = 1 };
+                        once.Tick += (o, a) => { once.Dispose(); handler(form); };
+                        once.Start();
                     }
                 }
             };

@@ -1,0 +1,21 @@
+#!/bin/bash
+# Installs what a clean Debian machine needs, builds, starts the stand-ins of stubs/ and runs the
+# tests on an Xvfb display with HOME pointed at a fresh folder; stops what it started, by id.
+set -u
+cd "$(dirname "$0")/.."
+if ! command -v mono >/dev/null || ! command -v openvpn >/dev/null || ! command -v oathtool >/dev/null || ! command -v Xvfb >/dev/null || ! command -v xdg-open >/dev/null; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends \
+    mono-complete libgdiplus ca-certificates-mono xvfb xauth openvpn oathtool openssl xdg-utils >/dev/null || exit 1
+fi
+dotnet build -c Release tests/VeltaNex.Tests/VeltaNex.Tests.csproj -nologo -v q || exit 1
+runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
+bash stubs/start.sh || exit 1
+Xvfb :77 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
+xvfb=$!
+home=$(mktemp -d)
+HOME=$home DISPLAY=:77 mono "$runner" tests/VeltaNex.Tests/bin/Release/net48/VeltaNex.Tests.dll -parallel none -noshadow
+rc=$?
+kill $xvfb; wait $xvfb 2>/dev/null
+bash stubs/stop.sh
+rm -rf "$home"
+exit $rc
