@@ -27,7 +27,7 @@ namespace VeltaNex.Tests
                 Timer timer = new Timer { Interval = 100 };
                 timer.Tick += (s, e) =>
                 {
-                    MainForm main = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible);
+                    MainForm main = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible && !f.InvokeRequired);
                     if (main == null) return;
                     timer.Stop();
                     profile = Field<Label>(main, "_profileValue").Text;
@@ -93,7 +93,7 @@ namespace VeltaNex.Tests
                 Assert.False(main.Visible);
                 Assert.False(main.IsDisposed);
                 SetField(vpn, "_state", VpnState.Disconnected);
-                context.ExitThread();
+                Field<ToolStripMenuItem>(context, "_exitItem").PerformClick();
             });
         }
 
@@ -134,7 +134,7 @@ namespace VeltaNex.Tests
                 Field<ToolStripMenuItem>(context, "_psmItem").PerformClick();
                 Ui.PumpUntil(() => Opened().Contains("https://psm.example"));
                 SetField(vpn, "_state", VpnState.Disconnected);
-                context.ExitThread();
+                Field<ToolStripMenuItem>(context, "_exitItem").PerformClick();
             });
         }
 
@@ -172,7 +172,7 @@ namespace VeltaNex.Tests
                 }
                 Assert.Contains("Version " + ProductInfo.DisplayVersion, texts);
                 Ui.PumpUntil(() => Opened().Any(l => l.StartsWith("mailto:") && l.EndsWith(".example")));
-                context.ExitThread();
+                Field<ToolStripMenuItem>(context, "_exitItem").PerformClick();
             });
         }
 

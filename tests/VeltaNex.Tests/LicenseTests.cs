@@ -34,7 +34,7 @@ namespace VeltaNex.Tests
 
                 TrayApplicationContext context = new TrayApplicationContext(false, null);
                 Assert.Equal("License required", Field<Label>(Field<MainForm>(context, "_mainForm"), "_licenseBadge").Text);
-                context.ExitThread();
+                Field<ToolStripMenuItem>(context, "_exitItem").PerformClick();
             });
 
             LicenseServerException refused = Assert.Throws<AggregateException>(() => LicenseManager.ActivateAsync("ABCD").Wait()).InnerException as LicenseServerException;
