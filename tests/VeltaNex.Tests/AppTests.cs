@@ -31,7 +31,8 @@ namespace VeltaNex.Tests
                     if (main == null) return;
                     timer.Stop();
                     profile = Field<Label>(main, "_profileValue").Text;
-                    Application.Exit();
+                    TrayApplicationContext context = (TrayApplicationContext)Field<Func<VpnState>>(main, "_getState").Target;
+                    Field<ToolStripMenuItem>(context, "_exitItem").PerformClick();
                 };
                 timer.Start();
                 RunMain();

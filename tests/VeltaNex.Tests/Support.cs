@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -94,21 +95,33 @@ namespace VeltaNex.Tests
     }
 
     /// <summary>
-    /// Runs WinForms code on its own UI thread and answers the dialogs it opens.
+    /// Runs WinForms code on one UI thread shared by all tests (Mono posts every continuation to
+    /// the thread that made the first WindowsFormsSynchronizationContext) and answers the dialogs
+    /// it opens.
     /// </summary>
     public static class Ui
     {
-        public static void Run(Action body)
+        private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+
+        static Ui()
         {
-            Exception failure = null;
             Thread thread = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                try { body(); } catch (Exception ex) { failure = ex; }
-            });
+                foreach (Action action in Work.GetConsumingEnumerable()) action();
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join();
+        }
+
+        public static void Run(Action body)
+        {
+            Exception failure = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                Work.Add(() => { try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
+                done.Wait();
+            }
             if (failure != null) throw new Exception(failure.Message, failure);
         }
 
@@ -131,8 +144,8 @@ namespace VeltaNex.Tests
     }
 
     /// <summary>
-    /// While it lives, records and answers every message box (Yes or OK) and hands every other
-    /// dialog to the handler once.
+    /// While it lives, records and answers every message box of this thread (Yes or OK) and hands
+    /// every other dialog to the handler once.
     /// </summary>
     public sealed class Dialogs : IDisposable
     {
@@ -144,7 +157,7 @@ namespace VeltaNex.Tests
         {
             _timer.Tick += (s, e) =>
             {
-                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && !f.InvokeRequired).ToList())
                 {
                     FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (text != null)
