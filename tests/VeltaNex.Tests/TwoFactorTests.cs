@@ -129,19 +129,17 @@ namespace VeltaNex.Tests
         [Fact]
         public void GeneratorMatchesOathtoolAndFormatsCodes()
         {
+            long unix;
             TotpCode code;
-            string expected;
             do
             {
+                unix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 code = TotpGenerator.Generate(Secret, 6, 30, "SHA1");
-                Process oathtool = Process.Start(new ProcessStartInfo("oathtool", "--totp -b " + Secret) { UseShellExecute = false, RedirectStandardOutput = true });
-                expected = oathtool.StandardOutput.ReadToEnd().Trim();
-                oathtool.WaitForExit();
             }
-            while (code.SecondsRemaining < 2);
-            Assert.Equal(expected, code.Code);
-            long unix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            Assert.InRange(code.SecondsRemaining, 30 - (int)(unix % 30) - 1, 30 - (int)(unix % 30) + 1);
+            while (unix / 30 != DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+            Process oathtool = Process.Start(new ProcessStartInfo("oathtool", "--totp -b -N @" + unix + " " + Secret) { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.Equal(oathtool.StandardOutput.ReadToEnd().Trim(), code.Code);
+            Assert.Equal(30 - (int)(unix % 30), code.SecondsRemaining);
             Assert.Equal(8, TotpGenerator.Generate(Secret, 8, 30, "SHA512").Code.Length);
 
             Assert.Equal("012 345", TotpGenerator.FormatCode("012345"));
