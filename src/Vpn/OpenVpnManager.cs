@@ -16,6 +16,7 @@ namespace VeltaNex.Vpn
         private readonly object _sync = new object();
         private AppConfig _config;
         private Process _process;
+        private Task _reader;
         private string _firstErrorLine;
         private VpnState _state = VpnState.Disconnected;
 
@@ -45,7 +46,7 @@ namespace VeltaNex.Vpn
             _config = config;
         }
 
-        public async Task ConnectAsync(string twoFactorCode)
+        public Task ConnectAsync(string twoFactorCode)
         {
             AppConfig config = _config;
             if (String.IsNullOrWhiteSpace(config.OpenVpnExePath) || !File.Exists(config.OpenVpnExePath))
@@ -86,7 +87,7 @@ namespace VeltaNex.Vpn
 
             try
             {
-                await Task.Run(() => process.Start()).ConfigureAwait(false);
+                process.Start();
             }
             catch (Exception ex)
             {
@@ -101,25 +102,32 @@ namespace VeltaNex.Vpn
             }
 
             process.BeginErrorReadLine();
-            // Reads OpenVPN's output line by line off the UI thread until it ends.
-            _ = Task.Run(() =>
+            lock (_sync)
             {
-                string line;
-                while ((line = process.StandardOutput.ReadLine()) != null)
+                // Reads OpenVPN's output line by line off the UI thread until it ends; only this
+                // task waits for the process.
+                _reader = Task.Run(() =>
                 {
-                    OnOutput(process, line);
-                }
-                process.WaitForExit();
-                OnExited(process);
-            });
+                    string line;
+                    while ((line = process.StandardOutput.ReadLine()) != null)
+                    {
+                        OnOutput(process, line);
+                    }
+                    process.WaitForExit();
+                    OnExited(process);
+                });
+            }
+            return Task.CompletedTask;
         }
 
         public async Task DisconnectAsync()
         {
             Process process;
+            Task reader;
             lock (_sync)
             {
                 process = _process;
+                reader = _reader;
                 if (process == null)
                 {
                     return;
@@ -128,7 +136,7 @@ namespace VeltaNex.Vpn
                 SetState(VpnState.Disconnecting);
             }
 
-            await Task.Run(() => Stop(process)).ConfigureAwait(false);
+            await Task.Run(() => Stop(process, reader)).ConfigureAwait(false);
             lock (_sync)
             {
                 SetState(VpnState.Disconnected);
@@ -138,15 +146,17 @@ namespace VeltaNex.Vpn
         public void Dispose()
         {
             Process process;
+            Task reader;
             lock (_sync)
             {
                 process = _process;
+                reader = _reader;
                 _process = null;
             }
 
             if (process != null)
             {
-                Stop(process);
+                Stop(process, reader);
             }
             DeleteAuthFile();
         }
@@ -216,7 +226,10 @@ namespace VeltaNex.Vpn
             }
         }
 
-        private static void Stop(Process process)
+        /// <summary>
+        /// Ends OpenVPN and waits until its reader has seen it exit.
+        /// </summary>
+        private static void Stop(Process process, Task reader)
         {
             try
             {
@@ -224,11 +237,11 @@ namespace VeltaNex.Vpn
                 {
                     process.Kill();
                 }
-                process.WaitForExit();
             }
             catch (InvalidOperationException)
             {
             }
+            reader.Wait();
         }
 
         private static void DeleteAuthFile()

@@ -112,8 +112,8 @@ namespace VeltaNex.Tests
                 Assert.StartsWith("Options error: --ca fails with 'missing.crt'", vpn.LastError);
 
                 config.OpenVpnExePath = Path.Combine(folder, "openvpn.exe");
-                AggregateException refused = Assert.Throws<AggregateException>(() => vpn.ConnectAsync("000000").Wait());
-                Assert.StartsWith("OpenVPN was not found", refused.InnerException.Message);
+                Exception refused = Record.Exception(() => { vpn.ConnectAsync("000000"); });
+                Assert.StartsWith("OpenVPN was not found", Assert.IsType<InvalidOperationException>(refused).Message);
             }
         }
     }
