@@ -3,9 +3,9 @@
 # tests on an Xvfb display with HOME pointed at a fresh folder; stops what it started, by id.
 set -u
 cd "$(dirname "$0")/.."
-if ! command -v mono >/dev/null || ! command -v openvpn >/dev/null || ! command -v oathtool >/dev/null || ! command -v Xvfb >/dev/null || ! command -v xdg-open >/dev/null; then
-  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends \
-    mono-complete libgdiplus ca-certificates-mono xvfb xauth openvpn oathtool openssl xdg-utils >/dev/null || exit 1
+packages="mono-complete libgdiplus ca-certificates-mono xvfb xauth openvpn oathtool openssl xdg-utils"
+if ! dpkg -s $packages >/dev/null 2>&1; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends $packages >/dev/null || exit 1
 fi
 dotnet build -c Release tests/VeltaNex.Tests/VeltaNex.Tests.csproj -nologo -v q || exit 1
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
