@@ -186,7 +186,7 @@ namespace VeltaNex.Vpn
                 }
                 else if (_firstErrorLine == null && (line.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0 || line.IndexOf("fatal", StringComparison.OrdinalIgnoreCase) >= 0 || line.StartsWith("Cannot")))
                 {
-                    // The first error line since OpenVPN started names the cause; later ones only
+                    // The first error line since OpenVPN (re)started names the cause; later ones only
                     // say that it exits.
                     _firstErrorLine = line.Trim();
                 }
