@@ -244,7 +244,7 @@ namespace VeltaNex.Forms {
             Button download = UiTheme.CreateButton("Official OpenVPN download page", false);
             download.Location = new Point(18, 118);
             download.Size = new Size(225, 34);
-            download.Click += delegate { OpenUrl("https://openvpn.net/community/"); };
+            download.Click += delegate { TrayApplicationContext.OpenUrl("https://openvpn.net/community/"); };
             ovpnCard.Controls.Add(download);
 
             Panel preferencesCard = UiTheme.CreateCard();

@@ -66,6 +66,7 @@ namespace VeltaNex.Tests
                     Field<TextBox>(setup, "_username").Text = "testuser";
                     Field<TextBox>(setup, "_pin").Text = "4711";
                     Field<CheckBox>(setup, "_startWithWindows").Checked = true;
+                    Descendants(setup).OfType<Button>().Single(b => b.Text == "Official OpenVPN download page").PerformClick();
                     foreach (Button browse in Descendants(setup).OfType<Button>().Where(b => b.Text == "Browse...").ToList()) browse.PerformClick();
                     Field<Button>(setup, "_saveButton").PerformClick();
                 }))
@@ -75,6 +76,7 @@ namespace VeltaNex.Tests
                 }
                 Assert.Equal(new[] { "Select OpenVPN profile", "Select openvpn.exe" }, steps);
                 Assert.StartsWith("Detected: OpenVPN 2.", Field<Label>(setup, "_openVpnVersion").Text);
+                Ui.PumpUntil(() => Opened().Contains("https://openvpn.net/community/"));
             });
 
             AppConfig config = ConfigStore.Load();
