@@ -300,7 +300,7 @@ namespace VeltaNex.Core
         /// A period of zero or less falls back to 30 s for the countdown display. Any generation
         /// failure shows the block as unavailable and disables copying.
         /// </summary>
-        private void UpdateTotpUi() { if (!_totpHost.Visible) { _lastTotpCode=null; return; } try { var totp=TotpService.GetCurrentCode(_config); _lastTotpCode=totp.Code; _totpControl.SetCode(TotpGenerator.FormatCode(totp.Code), totp.SecondsRemaining, _config.TotpPeriod > 0 ? _config.TotpPeriod : 30); _copyTotpItem.Enabled=true; } catch { _lastTotpCode=null; _totpControl.SetUnavailable("2FA unavailable"); _copyTotpItem.Enabled=false; } }
+        private void UpdateTotpUi() { if (!_totpHost.Available) { _lastTotpCode=null; return; } try { var totp=TotpService.GetCurrentCode(_config); _lastTotpCode=totp.Code; _totpControl.SetCode(TotpGenerator.FormatCode(totp.Code), totp.SecondsRemaining, _config.TotpPeriod > 0 ? _config.TotpPeriod : 30); _copyTotpItem.Enabled=true; } catch { _lastTotpCode=null; _totpControl.SetUnavailable("2FA unavailable"); _copyTotpItem.Enabled=false; } }
         private void ShowMainWindow() { if (_exiting) return; _mainForm.ShowDashboard(); }
         /// <summary>
         /// Uses the code cached by the last tick, or generates one if none is cached.

@@ -75,11 +75,10 @@ namespace VeltaNex.Forms {
                 AutoScrollMinSize = new Size(0, 1095)
             };
             Controls.Add(content);
-            // Z-order decides how the docked panels lay out and which one draws on top; actions is
-            // brought forward last so the Save and Cancel bar stays visible over the scrolling
-            // content.
-            content.BringToFront();
+            // Z-order decides how the docked panels lay out; content is brought forward last so it
+            // fills only the area above the Save and Cancel bar.
             actions.BringToFront();
+            content.BringToFront();
 
             PictureBox logo = new PictureBox {
                 Location = new Point(31, 22),
