@@ -1,6 +1,7 @@
 #!/bin/bash
 # Installs what a clean Debian machine needs, builds, starts the stand-ins of stubs/ and runs the
-# tests on an Xvfb display with HOME pointed at a fresh folder; stops what it started, by id.
+# tests on an Xvfb display, once its socket is up, with HOME pointed at a fresh folder; stops
+# what it started, by id.
 set -u
 cd "$(dirname "$0")/.."
 packages="mono-complete libgdiplus ca-certificates-mono xvfb xauth openvpn oathtool openssl xdg-utils"
@@ -12,6 +13,7 @@ runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools
 bash stubs/start.sh || exit 1
 Xvfb :77 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
 xvfb=$!
+for i in $(seq 100); do [ -e /tmp/.X11-unix/X77 ] && break; sleep 0.1; done
 home=$(mktemp -d)
 HOME=$home DISPLAY=:77 mono "$runner" tests/VeltaNex.Tests/bin/Release/net48/VeltaNex.Tests.dll -parallel none -noshadow
 rc=$?
