@@ -1,6 +1,5 @@
 namespace VeltaNex.Forms {
     using System;
-    using System.Diagnostics;
     using System.Drawing;
     using System.IO;
     using System.Windows.Forms;
@@ -543,12 +542,6 @@ namespace VeltaNex.Forms {
             } finally {
                 _saveButton.Enabled = true;
             }
-        }
-
-        private static void OpenUrl(string url) {
-            // Failing to open the browser is ignored on purpose, because the page is only a
-            // convenience link.
-            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
         }
     }
 }
