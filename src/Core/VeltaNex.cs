@@ -1,12 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using VeltaNex.Core;
 using VeltaNex.Forms;
 using VeltaNex.Security;
 using VeltaNex.TwoFactor;
@@ -288,10 +286,10 @@ namespace VeltaNex.Core
             }
         }
 
-        private void OpenSettings() { var chkState = _vpn.State;
+        private void OpenSettings() { var state = _vpn.State;
             // Settings can change only while no tunnel exists. Config is reloaded from the store
             // and applied only if complete, so a bad save leaves the running config unchanged.
-            if (chkState != Vpn.VpnState.Disconnected && chkState != Vpn.VpnState.AuthenticationFailed && chkState != Vpn.VpnState.Error) { MessageBox.Show("Disconnect the VPN before changing connection settings.", "teltaVik VPN Helper", MessageBoxButtons.OK, MessageBoxIcon.Information); return; } using (var form = new SetupForm(_config, firstRun: false)) { if (form.ShowDialog() == DialogResult.OK) { AppConfig loaded = ConfigStore.Load(); if (loaded != null && loaded.IsComplete()) { _config = loaded; _vpn.UpdateConfig(loaded); RefreshTotpVisibility(); UpdateTotpUi(); _mainForm.NotifyConfigChanged(); } } } }
+            if (state != Vpn.VpnState.Disconnected && state != Vpn.VpnState.AuthenticationFailed && state != Vpn.VpnState.Error) { MessageBox.Show("Disconnect the VPN before changing connection settings.", "teltaVik VPN Helper", MessageBoxButtons.OK, MessageBoxIcon.Information); return; } using (var form = new SetupForm(_config, firstRun: false)) { if (form.ShowDialog() == DialogResult.OK) { AppConfig loaded = ConfigStore.Load(); if (loaded != null && loaded.IsComplete()) { _config = loaded; _vpn.UpdateConfig(loaded); RefreshTotpVisibility(); UpdateTotpUi(); _mainForm.NotifyConfigChanged(); } } } }
         /// <summary>
         /// The TOTP block shows only when the user enabled it and a secret exists.
         /// </summary>
